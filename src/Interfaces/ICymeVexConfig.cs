@@ -1,0 +1,10 @@
+using System;
+
+namespace Cymevex.Norravan.Plugins.Optimizely.Interfaces
+{
+	public interface ICymeVexConfig
+    {
+	    ICymeVexSettings Settings { get; }
+	    Guid SiteId { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Cymevex.Norravan.Plugins.Optimizely.Interfaces
+{
+	public interface ICymeVexMedia {
+        string CymeVexUrl { get; set; }
+        DateTime CymeVexModifiedDate { get; set; }
+    }
+}
