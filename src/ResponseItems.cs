@@ -46,6 +46,11 @@ namespace Cymevex.Norravan.Plugins.Optimizely
     {
         public JsonObject MetadataAsJson { get; set; }
 
+        /// <summary>
+        /// The asset's id in the library, or null when the JSON has none.
+        /// </summary>
+        public string ItemId { get; set; }
+
         public string Filename { get; set; }
 
         public DateTime Created { get; set; }
@@ -73,6 +78,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 return new CymeVexItemMetadata
                 {
                     MetadataAsJson = metadataAsJson,
+                    ItemId = metadataAsJson.ContainsKey("id") ? (string)metadataAsJson["id"] : null,
                     Filename = metadataAsJson["filename"],
                     Created = DateTime.Parse(metadataAsJson["created"]),
                     Modified = DateTime.Parse(metadataAsJson["modified"]),
@@ -96,6 +102,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                     var fallbackMetadata = new CymeVexItemMetadata
                     {
                         MetadataAsJson = metadataAsJson,
+                        ItemId = metadataAsJson.ContainsKey("id") ? (string)metadataAsJson["id"] : null,
                         Filename = metadataAsJson.ContainsKey("filename") ? (string)metadataAsJson["filename"] ?? "" : "Filename missing in Cymevex export",
                         Created = metadataAsJson.ContainsKey("created") ? DateTime.Parse(metadataAsJson["created"]) : DateTime.Now,
                         Modified = metadataAsJson.ContainsKey("modified") ? DateTime.Parse(metadataAsJson["modified"]) : DateTime.Now,
