@@ -92,7 +92,7 @@ namespace EPiServer.Core
         public IContent CreateWritableClone() => (IContent)MemberwiseClone();
     }
 
-    public class PropertyDataCollection
+    public class PropertyDataCollection : IEnumerable<PropertyData>
     {
         private readonly object _owner;
 
@@ -108,8 +108,10 @@ namespace EPiServer.Core
             }
         }
 
-        internal IEnumerable<PropertyData> All => _owner.GetType().GetProperties()
-            .Where(p => p.DeclaringType.Assembly != typeof(ContentData).Assembly).Select(p => new PropertyData(_owner, p));
+        public IEnumerator<PropertyData> GetEnumerator() => _owner.GetType().GetProperties()
+            .Where(p => p.DeclaringType.Assembly != typeof(ContentData).Assembly).Select(p => new PropertyData(_owner, p)).GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class PropertyData

@@ -1,0 +1,1 @@
+ExampleSite.Build(args).Run();

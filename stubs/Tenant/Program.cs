@@ -1,0 +1,2 @@
+// Stand-in for the remote asset library, used to run and test the add-on locally.
+TenantApp.Build(args).Run();
