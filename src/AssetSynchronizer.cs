@@ -86,8 +86,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         }
 
         /// <summary>
-        /// The returned key is both the identity-mapping lookup key and the string SynchronizeFile
-        /// splits on '|', so Url and PreviewUrl must carry that pipe format.
+        /// The returned key is the identity-mapping key that a new import is mapped under. The pipe
+        /// format that SynchronizeFile splits is what the import stores in CymeVexUrl.
         /// </summary>
         private string GetIdentityKey(CymeVexItemMetadata dataItem)
         {
@@ -148,7 +148,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             if (imageContent is ICymeVexMedia photoWareMedia)
             {
                 photoWareMedia.CymeVexId = dataItem.ItemId;
-                photoWareMedia.CymeVexUrl = dataItem.Url;
+                photoWareMedia.CymeVexUrl = string.Join("|", dataItem.Url, dataItem.PreviewUrl,
+                    dataItem.IsCustomExport ? "ExportWidget" : dataItem.IsDownloadAPI ? "DownloadAPI" : "", SiteDefinition.Current.Id);
             }
 
             var previewUrl = dataItem.PreviewUrl;
@@ -176,7 +177,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             photoWareMediaTwo.CymeVexModifiedDate = dataItem.Modified;
             // AccessLevel.NoAccess saves without checking the current user's access rights.
             _contentRepository.Save(imageContent as MediaData, GetSaveAction(), AccessLevel.NoAccess);
-
+            if (tempUri != null)
+                _identityMappingService.MapContent(tempUri, imageContent);
 
             return imageContent.ContentLink;
         }
