@@ -16,14 +16,15 @@ public sealed class Sites : IAsyncLifetime
     public WebApplication Example { get; private set; }
     public string TenantUrl { get; private set; }
     public string ExampleUrl { get; private set; }
+    public string Root { get; private set; }
     public string AssetsFolder { get; } = Directory.CreateTempSubdirectory("cymevex-assets").FullName;
 
     public IServiceProvider Services => Example.Services;
 
     public async Task InitializeAsync()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
+        var root = Root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Root = Path.GetDirectoryName(root);
         foreach (var file in Directory.GetFiles(Path.Combine(root, "stubs", "Tenant", "Samples")))
             File.Copy(file, Path.Combine(AssetsFolder, Path.GetFileName(file)));
 
