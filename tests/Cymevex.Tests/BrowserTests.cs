@@ -14,7 +14,7 @@ namespace Cymevex.Tests;
 public class BrowserTests(Sites sites)
 {
     [Fact]
-    public async Task The_editor_button_inserts_a_chosen_asset_as_imported_media()
+    public async Task The_editor_button_and_the_property_picker_import_the_chosen_asset()
     {
         var name = sites.NewAsset("forest.jpg");
         var e2e = Path.Combine(sites.Root, "tests", "e2e");
@@ -25,9 +25,9 @@ public class BrowserTests(Sites sites)
         await node.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromMinutes(2)).Token);
         Assert.True(node.ExitCode == 0, await errors);
 
-        var src = JsonDocument.Parse((await output).Trim().Split('\n').Last()).RootElement.GetProperty("src").GetString();
-        var id = int.Parse(src.Split('/')[2]);
-        Assert.Equal($"/media/{id}/{name}", src);
+        var result = JsonDocument.Parse((await output).Trim().Split('\n').Last()).RootElement;
+        var id = int.Parse(result.GetProperty("image").GetString());
+        Assert.Equal($"/media/{id}/{name}", result.GetProperty("src").GetString());
         Assert.Equal(name, sites.Services.GetRequiredService<IContentLoader>().Get<MediaData>(new ContentReference(id)).Name);
         using var client = await sites.SignedIn();
         Assert.Contains($"<a href='/media/{id}/{name}'>", await client.GetStringAsync("/medialist"));

@@ -1,7 +1,7 @@
 // Drives the example's editor page in headless Chromium as an editor would: the cymevex button,
 // the login popup that reports back and closes, the tenant's selection widget, and the image that
-// ends up in the editor. BrowserTests runs it with the example's URL and the asset to choose, and
-// reads the inserted image's src from its output.
+// ends up in the editor, then the image property's picker. BrowserTests runs it with the example's
+// URL and the asset to choose, and reads the inserted image's src and the property's value.
 import { chromium } from 'playwright-core';
 
 const [site, asset] = process.argv.slice(2);
@@ -25,7 +25,13 @@ try {
   const widget = await (await page.waitForSelector('.tox-dialog iframe')).contentFrame();
   await widget.click(`.asset[data-href*="${asset}"]`);
   const src = await page.frameLocator('.tox-edit-area iframe').locator('img.cymevex-img').getAttribute('src');
-  console.log(JSON.stringify({ src }));
+
+  // The image property's picker: the selection widget in a popup, then the content id as its value.
+  const picker = page.waitForEvent('popup');
+  await page.click('button.cymevex-pick');
+  await (await picker).click(`.asset[data-href*="${asset}"]`);
+  await page.waitForFunction(() => /^\d+$/.test(document.getElementById('image').value));
+  console.log(JSON.stringify({ src, image: await page.inputValue('#image') }));
 } finally {
   await browser.close();
 }

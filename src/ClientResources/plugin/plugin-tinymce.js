@@ -39,12 +39,6 @@
     return token;
   };
 
-  // Accepts message data as an object or a JSON string.
-  const parse = (data) => {
-    if (typeof data !== 'string') return data;
-    try { return JSON.parse(data); } catch (e) { return null; }
-  };
-
   const TITLES = ['Insert image from asset library', 'Insert exported image from asset library'];
   const str = (v) => ({ value: v == null ? '' : String(v), valid: true });
   const bool = (v) => ({ value: v === true || v === 'true', valid: true });
@@ -71,10 +65,6 @@
     if (typeof toolbar === 'string') {
       const missing = buttons.filter((b) => !has(toolbar, b));
       if (missing.length) editor.options.set('toolbar', `${toolbar} | ${missing.join(' ')}`);
-    } else if (Array.isArray(toolbar) && toolbar.length && toolbar.every((t) => typeof t === 'string')) {
-      const last = toolbar[toolbar.length - 1];
-      const missing = buttons.filter((b) => !toolbar.some((t) => has(t, b)));
-      if (missing.length) editor.options.set('toolbar', [...toolbar.slice(0, -1), `${last} | ${missing.join(' ')}`]);
     }
 
     // Calls the add-on's Fetch endpoint and inserts the returned HTML.
@@ -102,7 +92,7 @@
         let dialog;
         const onMessage = (e) => {
           if (e.origin !== tenantOrigin) return;
-          const data = parse(e.data);
+          const data = e.data;
           const event = data && data.event;
           if (event !== 'assetSelected' && event !== 'assetExported') return;
           log('message', event, data);

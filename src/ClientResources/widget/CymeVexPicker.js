@@ -20,12 +20,6 @@ const waitForPopup = (popup, accept) => new Promise((resolve, reject) => {
   window.addEventListener('message', onMessage);
 });
 
-// Accepts message data as an object or a JSON string.
-const parse = (data) => {
-  if (typeof data !== 'string') return data;
-  try { return JSON.parse(data); } catch (e) { return null; }
-};
-
 // Returns an access token; signs in once when the user has none.
 const getToken = async () => {
   const refresh = async () => {
@@ -77,9 +71,8 @@ export default class CymeVexPicker {
       const tenantOrigin = new URL(tenantUrl).origin;
       popup = window.open(`${selectionUrl}?access_token=${encodeURIComponent(token)}`, 'cymevexpicker', 'width=900,height=600');
       const data = await waitForPopup(popup, (e) => {
-        if (e.origin !== tenantOrigin) return null;
-        const d = parse(e.data);
-        return d && d.event === 'assetSelected' ? d : null;
+        const d = e.data;
+        return e.origin === tenantOrigin && d && d.event === 'assetSelected' ? d : null;
       });
       popup.close();
 
