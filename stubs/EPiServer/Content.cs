@@ -26,12 +26,8 @@ namespace EPiServer
         IEnumerable<ContentReference> GetDescendents(ContentReference contentLink);
     }
 
-    public class Url
-    {
-        public Url(string url) { Uri = new Uri(url, UriKind.RelativeOrAbsolute); }
-        public Uri Uri { get; }
-        public override string ToString() => Uri.ToString();
-    }
+    /// <summary>A URL property's value type; the add-on names it only to register an editor for it.</summary>
+    public class Url { }
 }
 
 namespace EPiServer.DataAccess
@@ -300,7 +296,6 @@ namespace EPiServer.DataAbstraction
     public class ContentType
     {
         public int ID { get; set; }
-        public string Name { get; set; }
         public Type ModelType { get; set; }
     }
 
@@ -320,7 +315,7 @@ namespace EPiServer.DataAbstraction
             {
                 var type = _types.FirstOrDefault(t => t.ModelType == modelType);
                 if (type == null)
-                    _types.Add(type = new ContentType { ID = _types.Count + 1, Name = modelType.Name, ModelType = modelType });
+                    _types.Add(type = new ContentType { ID = _types.Count + 1, ModelType = modelType });
                 return type;
             }
         }

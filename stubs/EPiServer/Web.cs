@@ -21,7 +21,6 @@ namespace EPiServer.Web
         public static SiteDefinition Current { get; set; } = new SiteDefinition();
 
         public Guid Id { get; set; }
-        public string Name { get; set; }
         public Uri SiteUrl { get; set; }
         public ContentReference StartPage { get; set; } = ContentReference.EmptyReference;
         public ContentReference GlobalAssetsRoot { get; set; } = ContentReference.EmptyReference;
@@ -81,7 +80,6 @@ namespace EPiServer.Web
             SiteDefinition.Current = new SiteDefinition
             {
                 Id = Guid.TryParse(settings["Id"], out var id) ? id : Guid.NewGuid(),
-                Name = settings["Name"] ?? "Site",
                 SiteUrl = new Uri(settings["SiteUrl"] ?? "http://localhost/"),
                 StartPage = startPage,
                 GlobalAssetsRoot = ContentReference.GlobalBlockFolder,
