@@ -22,6 +22,8 @@ public class ExampleJobsTests(Sites sites)
 {
     IContentRepository Content => sites.Services.GetRequiredService<IContentRepository>();
 
+    IEnumerable<IContent> AllContent => Content.GetDescendents(ContentReference.RootPage).Select(Content.Get<IContent>);
+
     async Task<HttpClient> LoggedIn()
     {
         var client = await sites.SignedIn();
@@ -75,7 +77,7 @@ public class ExampleJobsTests(Sites sites)
         using var client = await LoggedIn();
         var html = await client.GetStringAsync($"/Authentication/Fetch?image={Sites.Href("forest.jpg")}&hostcontent=3");
 
-        var media = Content.GetDescendents(ContentReference.RootPage).Select(Content.Get<IContent>).OfType<ImageFile>().Single(m => m.Name == "forest.jpg");
+        var media = AllContent.OfType<ImageFile>().Single(m => m.Name == "forest.jpg");
         Assert.Equal($"<img src='/media/{media.ContentLink.ID}/forest.jpg' class='cymevex-img' alt='A gradient standing in for a forest.'/>", html);
         var month = Content.Get<ContentFolder>(media.ParentLink);
         var year = Content.Get<ContentFolder>(month.ParentLink);
@@ -95,7 +97,7 @@ public class ExampleJobsTests(Sites sites)
         var name = sites.NewAsset("badge.svg");
         var html = await client.GetStringAsync($"/Authentication/Fetch?image={Sites.Href(name)}&hostcontent=3");
 
-        var media = Content.GetDescendents(ContentReference.RootPage).Select(Content.Get<IContent>).OfType<GenericFile>().Single(m => m.Name == name);
+        var media = AllContent.OfType<GenericFile>().Single(m => m.Name == name);
         Assert.Equal($"<a href='/media/{media.ContentLink.ID}/{name}'>{name}</a>", html);
         Assert.Contains("|DownloadAPI|", media.CymeVexUrl);
         using var blob = new StreamReader(media.BinaryData.OpenRead());
@@ -106,11 +108,11 @@ public class ExampleJobsTests(Sites sites)
     public async Task Fetch_with_export_answers_the_export_link_without_importing()
     {
         using var client = await LoggedIn();
-        var count = Content.GetDescendents(ContentReference.RootPage).Count();
+        var count = AllContent.Count();
         var exportUrl = sites.TenantUrl + "/fotoweb/exports/logo.png?w=100";
         var html = await client.GetStringAsync($"/Authentication/Fetch?export=true&exporturl={Uri.EscapeDataString(exportUrl)}&hostcontent=3");
         Assert.Equal($"<img src='{WebUtility.HtmlEncode(exportUrl)}' class='cymevex-img' alt=''/>", html);
-        Assert.Equal(count, Content.GetDescendents(ContentReference.RootPage).Count());
+        Assert.Equal(count, AllContent.Count());
     }
 
     [Fact]
@@ -150,7 +152,7 @@ public class ExampleJobsTests(Sites sites)
             Assert.StartsWith("not this one", await response.Content.ReadAsStringAsync());
         }
         finally { events.ImageDownloading -= cancel; }
-        Assert.DoesNotContain(Content.GetDescendents(ContentReference.RootPage).Select(Content.Get<IContent>), c => c.Name == name);
+        Assert.DoesNotContain(AllContent, c => c.Name == name);
     }
 
     [Fact]
@@ -161,7 +163,7 @@ public class ExampleJobsTests(Sites sites)
         var first = await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}");
         var second = await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}");
         Assert.Equal(first, second);
-        Assert.Single(Content.GetDescendents(ContentReference.RootPage).Select(Content.Get<IContent>), c => c.Name == name);
+        Assert.Single(AllContent, c => c.Name == name);
 
         var moved = await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}&hostcontent={ContentReference.SiteBlockFolder.ID}");
         Assert.Equal(first, moved);
@@ -176,7 +178,7 @@ public class ExampleJobsTests(Sites sites)
         var link = new ContentReference(await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}"));
         var before = Content.Get<ImageFile>(link);
         async Task<string> Run(string job) => await (await client.PostAsync("/jobs/" + job, null)).Content.ReadAsStringAsync();
-        var imported = Content.GetDescendents(ContentReference.RootPage).Select(Content.Get<IContent>).OfType<ICymeVexMedia>().Count();
+        var imported = AllContent.OfType<ICymeVexMedia>().Count();
 
         Assert.Equal($"Job Complete. Found a total of {imported} assets from CymeVex, updated 0 of these with 0 failed assets. ", await Run("CymeVexUpdateScheduledJob"));
 
