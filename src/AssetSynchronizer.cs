@@ -3,7 +3,7 @@
  * a previous import through the identity mapping of the asset's key. If it finds one, it hands off
  * to SynchronizeFile; otherwise it asks the folder resolver for a folder, creates media of a type
  * matching the file extension, downloads the binary into a blob, copies metadata and saves.
- * SynchronizeFile splits the same key on '|', fetches fresh item metadata and skips unchanged
+ * SynchronizeFile splits the media's stored CymeVexUrl on '|', fetches fresh item metadata and skips unchanged
  * assets unless forced. It then downloads into a writable clone, updates metadata and saves. Both
  * paths either publish or only save, depending on the editor upload setting.
  */
@@ -125,7 +125,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 imageContent = _contentRepository.Get<IContent>(identity.ContentGuid) as MediaData;
                 if (imageContent != null)
                 {
-                    await SynchronizeFile(imageContent, identityKey, forceUpdate, contentid);
+                    var cymeVexUrl = (imageContent as ICymeVexMedia)?.CymeVexUrl;
+                    await SynchronizeFile(imageContent, string.IsNullOrEmpty(cymeVexUrl) ? identityKey : cymeVexUrl, forceUpdate, contentid);
                     return imageContent.ContentLink;
                 }
             }

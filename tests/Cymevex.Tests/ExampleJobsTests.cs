@@ -196,6 +196,31 @@ public class ExampleJobsTests(Sites sites)
     }
 
     [Fact]
+    public async Task SynchronizeItems_run_again_refreshes_a_changed_asset_without_a_copy()
+    {
+        var name = sites.NewAsset("harbour.jpg");
+        var synchronizer = sites.Services.GetRequiredService<ICymeVexSynchronizer>();
+        async Task SynchronizeArchive(bool force)
+        {
+            for (var url = "/fotoweb/archives/5000/"; url != null;)
+                url = (await synchronizer.SynchronizeItems(url, true, force, null)).NextPageUrl;
+        }
+        await SynchronizeArchive(false);
+        var before = AllContent.OfType<ImageFile>().Single(m => m.Name == name);
+
+        var file = Path.Combine(sites.AssetsFolder, name);
+        File.Copy(Path.Combine(sites.AssetsFolder, "forest.jpg"), file, true);
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
+        await SynchronizeArchive(false);
+        var after = Assert.Single(AllContent.OfType<ImageFile>(), m => m.Name == name);
+        Assert.True(after.CymeVexModifiedDate > before.CymeVexModifiedDate);
+        Assert.NotEqual(before.BinaryData.Length, after.BinaryData.Length);
+
+        await SynchronizeArchive(true);
+        Assert.NotSame(after.BinaryData, Content.Get<ImageFile>(after.ContentLink).BinaryData);
+    }
+
+    [Fact]
     public async Task The_shell_module_view_model_carries_the_user_and_site_settings()
     {
         using var client = await sites.SignedIn();
