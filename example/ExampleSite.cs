@@ -40,14 +40,17 @@ public static class ExampleSite
         builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o => o.LoginPath = "/signin");
         var app = builder.Build();
 
-        // The protected module's files, at {module root}{version}/, and TinyMCE from npm.
+        // The protected module's files, at {module root}{version}/, and TinyMCE, dojo and dijit from npm.
         var moduleFolder = Path.Combine(AppContext.BaseDirectory, "modules", "_protected", ModuleName);
         var rootPath = "/" + app.Services.GetRequiredService<IOptions<ProtectedModuleOptions>>().Value.RootPath.Trim('~', '/');
         var moduleRoot = $"{rootPath}/{ModuleName}/{VersionResolver.Resolve()}";
         app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(moduleFolder), RequestPath = moduleRoot });
-        var tinymce = Path.Combine(app.Environment.ContentRootPath, "node_modules", "tinymce");
-        if (Directory.Exists(tinymce))
-            app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(tinymce), RequestPath = "/tinymce" });
+        foreach (var package in new[] { "tinymce", "dojo", "dijit" })
+        {
+            var folder = Path.Combine(app.Environment.ContentRootPath, "node_modules", package);
+            if (Directory.Exists(folder))
+                app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(folder), RequestPath = "/" + package });
+        }
         app.UseAuthentication();
         app.UseAuthorization();
 
@@ -65,6 +68,8 @@ public static class ExampleSite
         app.MapControllerRoute("cymevex", "Authentication/{action=Index}", new { controller = "Authentication" });
 
         var module = XElement.Load(Path.Combine(moduleFolder, "module.config"));
+        // The module's dojo paths, mapped under its root as the CMS maps them for Dojo's loader.
+        var dojoPaths = module.Descendants("paths").Elements("add").ToDictionary(a => (string)a.Attribute("name"), a => $"{moduleRoot}/{(string)a.Attribute("path")}");
         app.MapGet("/shell/module", (IServiceProvider services, IClientResourceService resources) =>
         {
             var shellModule = (ShellModule)ActivatorUtilities.CreateInstance(services, Type.GetType((string)module.Attribute("type"), true));
@@ -77,12 +82,20 @@ public static class ExampleSite
             var page = loader.Get<IContent>(new ContentReference(content ?? EPiServer.Web.SiteDefinition.Current.StartPage.ID));
             var settings = tinyMce.Default().ForEditor(page, property ?? "MainBody");
             var picker = registry.GetMetadataHandlers(typeof(ContentReference), "image").OfType<EditorDescriptor>().LastOrDefault();
+            // The CMS's part for the property: Dojo loads the descriptor's ClientEditingClass and the
+            // widget is created with its EditorConfiguration, started and listened to.
             var pickerScript = picker == null ? "" : $@"
-const {{ default: Picker }} = await import('{ClientClassUrl(module, moduleRoot, picker.ClientEditingClass)}');
-new Picker(document.getElementById('image'), {{ ...{JsonSerializer.Serialize(picker.EditorConfiguration)}, contentReferenceId: '{page.ContentLink}' }});";
+<script>var dojoConfig = {{ async: true, packages: [{{ name: 'dojo', location: '/dojo' }}, {{ name: 'dijit', location: '/dijit' }}], paths: {JsonSerializer.Serialize(dojoPaths)} }};</script>
+<script src='/dojo/dojo.js'></script>
+<script>require([{JsonSerializer.Serialize(picker.ClientEditingClass)}], function (Picker) {{
+  var widget = new Picker(Object.assign({JsonSerializer.Serialize(picker.EditorConfiguration)}, {{ contentReferenceId: '{page.ContentLink}' }}));
+  widget.placeAt('picker');
+  widget.startup();
+  widget.on('change', function () {{ document.getElementById('image').textContent = widget.get('value'); }});
+}});</script>";
             return Html("Editor", $@"<h1>{WebUtility.HtmlEncode(page.Name)}</h1><textarea id='body'></textarea>
-<p><label>Image <input id='image'></label></p><script src='/tinymce/tinymce.min.js'></script>
-<script type='module'>tinymce.init({{ ...{JsonSerializer.Serialize<object>(settings)}, selector: '#body' }});{pickerScript}</script>");
+<p>Image <output id='image'></output> <span id='picker'></span></p><script src='/tinymce/tinymce.min.js'></script>
+<script type='module'>tinymce.init({{ ...{JsonSerializer.Serialize<object>(settings)}, selector: '#body' }});</script>{pickerScript}");
         }).RequireAuthorization();
 
         app.MapPost("/jobs/{name}", (string name) =>
@@ -111,14 +124,6 @@ new Picker(document.getElementById('image'), {{ ...{JsonSerializer.Serialize(pic
     }
 
     static readonly Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider MimeTypes = new();
-
-    /// <summary>A client class such as "cymevex/widget/X" resolved through the module's dojo paths to its script.</summary>
-    static string ClientClassUrl(XElement module, string moduleRoot, string clientClass)
-    {
-        var prefix = clientClass.Split('/')[0];
-        var path = module.Descendants("paths").Elements("add").First(a => (string)a.Attribute("name") == prefix).Attribute("path").Value;
-        return $"{moduleRoot}/{path}{clientClass[prefix.Length..]}.js";
-    }
 
     static IResult Html(string title, string body) =>
         Results.Content($"<!doctype html><html><head><meta charset='utf-8'><title>{title}</title></head><body>{body}</body></html>", "text/html");

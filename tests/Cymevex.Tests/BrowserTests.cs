@@ -26,7 +26,9 @@ public class BrowserTests(Sites sites)
         Assert.True(node.ExitCode == 0, await errors);
 
         var result = JsonDocument.Parse((await output).Trim().Split('\n').Last()).RootElement;
+        Assert.Equal("The window was closed.", result.GetProperty("status").GetString());
         var id = int.Parse(result.GetProperty("image").GetString());
+        Assert.Equal(id.ToString(), result.GetProperty("shown").GetString());
         Assert.Equal($"/media/{id}/{name}", result.GetProperty("src").GetString());
         Assert.Equal(name, sites.Services.GetRequiredService<IContentLoader>().Get<MediaData>(new ContentReference(id)).Name);
         using var client = await sites.SignedIn();

@@ -241,7 +241,8 @@ public class ExampleJobsTests(Sites sites)
         Assert.Contains($"\"external_plugins\":{{\"cymevex\":\"{script}\"}}", page);
         Assert.Contains("\"propertyName\":\"MainBody\",\"contentReferenceId\":\"3\"", page);
         Assert.Contains($"\"pluginBaseUrl\":\"{sites.TenantUrl}/fotoweb/widgets/selection\"", page);
-        Assert.Contains("/ClientResources/widget/CymeVexPicker.js", page);
+        Assert.Contains($"paths: {{\"cymevex\":\"/EPiServer/Cymevex.Norravan.Plugins.Optimizely/{VersionResolver.Resolve()}/ClientResources\"}}", page);
+        Assert.Contains("require([\"cymevex/widget/CymeVexPicker\"]", page);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(script)).StatusCode);
     }
 }

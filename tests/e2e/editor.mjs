@@ -1,7 +1,8 @@
 // Drives the example's editor page in headless Chromium as an editor would: the cymevex button,
 // the login popup that reports back and closes, the tenant's selection widget, and the image that
-// ends up in the editor, then the image property's picker. BrowserTests runs it with the example's
-// URL and the asset to choose, and reads the inserted image's src and the property's value.
+// ends up in the editor, then the image property's picker widget as Dojo created it. BrowserTests
+// runs it with the example's URL and the asset to choose, and reads the inserted image's src, the
+// status after a closed popup, and the widget's value.
 import { chromium } from 'playwright-core';
 
 const [site, asset] = process.argv.slice(2);
@@ -26,12 +27,22 @@ try {
   await widget.click(`.asset[data-href*="${asset}"]`);
   const src = await page.frameLocator('.tox-edit-area iframe').locator('img.cymevex-img').getAttribute('src');
 
-  // The image property's picker: the selection widget in a popup, then the content id as its value.
+  // The image property's picker widget: a popup closed without a choice, then the selection widget
+  // in a popup and the content id as the widget's value.
+  const pick = '#picker > [widgetid] button.cymevex-pick';
+  const closed = page.waitForEvent('popup');
+  await page.click(pick);
+  await (await closed).close();
+  await page.waitForFunction(() => document.querySelector('.cymevex-status').textContent !== 'Working…');
+  const status = await page.textContent('.cymevex-status');
+
   const picker = page.waitForEvent('popup');
-  await page.click('button.cymevex-pick');
+  await page.click(pick);
   await (await picker).click(`.asset[data-href*="${asset}"]`);
-  await page.waitForFunction(() => /^\d+$/.test(document.getElementById('image').value));
-  console.log(JSON.stringify({ src, image: await page.inputValue('#image') }));
+  await page.waitForFunction(() => /^\d+$/.test(document.getElementById('image').textContent));
+  const image = await page.evaluate(() => new Promise((resolve) => require(['dijit/registry'],
+    (registry) => resolve(registry.byNode(document.querySelector('#picker > [widgetid]')).get('value')))));
+  console.log(JSON.stringify({ src, status, image, shown: await page.textContent('#image') }));
 } finally {
   await browser.close();
 }
