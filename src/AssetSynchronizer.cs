@@ -174,8 +174,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             _metadataSynchronizer.SynchronizeMetadata(imageContent, dataItem);
             ICymeVexMedia photoWareMediaTwo = imageContent as ICymeVexMedia;
             // The stored modified date is what ModifiedSinceLastImport compares against on later
-            // refreshes.
-            photoWareMediaTwo.CymeVexModifiedDate = dataItem.Modified;
+            // refreshes; media types without ICymeVexMedia have none to store.
+            if (photoWareMediaTwo != null)
+                photoWareMediaTwo.CymeVexModifiedDate = dataItem.Modified;
             // AccessLevel.NoAccess saves without checking the current user's access rights.
             _contentRepository.Save(imageContent as MediaData, GetSaveAction(), AccessLevel.NoAccess);
             if (tempUri != null)
@@ -245,10 +246,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
             try
             {
-                var response = await _httpClient.GetAsync(url);
+                using var response = await _httpClient.GetAsync(url);
                 response.EnsureSuccessStatusCode();
 
-                var responseStream = await response.Content.ReadAsStreamAsync();
+                using var responseStream = await response.Content.ReadAsStreamAsync();
                 await responseStream.CopyToAsync(memoryStream);
 
                 memoryStream.Seek(0, SeekOrigin.Begin);
@@ -335,7 +336,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             // This step will prefill the new image with metadata from CymeVex. You probably want to use your own implementation to prefill the image with other metadata you might have.
             _metadataSynchronizer.SynchronizeMetadata(imageContent, itemMetadata);
             ICymeVexMedia photoWareMedia = imageContent as ICymeVexMedia;
-            photoWareMedia.CymeVexModifiedDate = itemMetadata.Modified;
+            if (photoWareMedia != null)
+                photoWareMedia.CymeVexModifiedDate = itemMetadata.Modified;
             // Save and optionally publish depending on editor settings
             _contentRepository.Save(imageContent as MediaData, GetSaveAction(), AccessLevel.NoAccess);
             // True only when the asset was downloaded and saved. False covers a bad key, an

@@ -156,7 +156,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                     var tokens = new CymeVexResponse
                     {
                         AccessToken = responseContent["access_token"],
-                        RefreshToken = responseContent["refresh_token"],
+                        // A client-credentials answer carries no refresh token.
+                        RefreshToken = responseContent.ContainsKey("refresh_token") ? responseContent["refresh_token"] : null,
                         ExpiresInSec = decimal.ToInt32(responseContent["expires_in"]),
                         TokenType = responseContent["token_type"]
                     };

@@ -165,8 +165,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             var response = await _httpClient.SendAsync(httpRequestMessage);
             Logger.Debug($"CymeVex Integration: GetItem response received. Url: {getItemUrl}, StatusCode: {response.StatusCode}");
             // 404 raises ImageDeletedEvent with the original URL and content link, then throws
-            // FileNotFoundException. 401 and 500 get their own exceptions. Any other status
-            // reaches the parse step below.
+            // FileNotFoundException. 401 and 500 get their own exceptions, and any other failure
+            // status a plain Exception; only a success reaches the parse step below.
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 var deletedEventArgs = new CymeVexImageEventArgs { ImageUrl = itemUrl, ContentLink = contentLink };
@@ -180,6 +180,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             else if (response.StatusCode == HttpStatusCode.InternalServerError)
             {
                 throw new Exception(getItemUrl + " throwed InternalServerError, check configuration");
+            }
+            else if (!response.IsSuccessStatusCode)
+            {
+                throw new Exception($"CymeVex Integration: Failed calling CymeVex {getItemUrl}. Status code is: {response.StatusCode}");
             }
 
             var metadata = JsonObject.Parse(await response.Content.ReadAsStringAsync()) as JsonObject;

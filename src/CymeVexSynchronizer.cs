@@ -298,12 +298,13 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 if (CheckFileExtension(relativeUrl, downloadOriginal) && !useExportLink)
                 {
                     Logger.Debug("CymeVex sync: FetchItemReference using rendition flow. RelativeUrl: " + relativeUrl);
-                    var renditions = itemMetadata.MetadataAsJson["renditions"] as IEnumerable<JsonValue>;
+                    itemMetadata.MetadataAsJson.TryGetValue("renditions", out var renditionsJson);
+                    var renditions = renditionsJson as IEnumerable<JsonValue>;
                     // Default path to the original rendition; it is replaced by the href of the
                     // rendition whose display_name is Original File when the metadata lists one.
                     var relativePath = relativeUrl + "/__renditions/ORIGINAL";
 
-                    var originalFileJson = FindJsonObject(renditions);
+                    var originalFileJson = renditions == null ? null : FindJsonObject(renditions);
                     if (originalFileJson != null)
                     {
                         relativePath = originalFileJson["href"];

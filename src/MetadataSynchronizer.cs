@@ -35,7 +35,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
          if (dataItem.MetadataAsJson.Any() == false)
             return;
 
-         var metadata = dataItem.MetadataAsJson["metadata"];
+         dataItem.MetadataAsJson.TryGetValue("metadata", out var metadata);
          if (metadata == null)
             return;
 
@@ -83,7 +83,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
       private static void SyncPrimitiveValue(MediaData image, JsonValue metadata, string key, NameValueCollection metadataConfig)
       {
-         string metadataValue = (string)metadata[key]?["value"];
+         // A string is taken without its quotes; a number or boolean as its JSON text.
+         var value = metadata[key]?["value"];
+         string metadataValue = value?.JsonType == JsonType.String ? (string)value : value?.ToString();
          string propertyName = metadataConfig[key];
          var currentImageLine = image.Property[metadataConfig[key]];
          if (currentImageLine == null)

@@ -32,6 +32,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
         private readonly IHttpContextAccessor _httpContextAccessor;
 
         private readonly ILogger _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private const string StateCookieName = "cymevex-oauth-state";
 
 
         public AuthenticationController(IAuthorizationProvider authenticationProvider, ICymeVexSynchronizer cymevexclient, ICymeVexTinyMceTemplateResolver cymevexTinyMceTemplateResolver, ICymeVexSettings cymevexSettings, IContentLoader contentLoader, IConfiguration configuration, ICymevexUserDataService cymevexUserDataService, IHttpContextAccessor httpContextAccessor)
@@ -57,6 +58,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
             _logger.Information("Login: init");
 
             var url = _authenticationProvider.AuthorizeAgainstOauth();
+            // The state sent to the tenant is kept in this browser, so Callback takes only the answer to this sign-in.
+            Response.Cookies.Append(StateCookieName, HttpUtility.ParseQueryString(new Uri(url).Query)["state"], new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Lax });
 
             _logger.Information("Login: redirect to " + url);
 
@@ -80,6 +83,12 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
                 }
                 _logger.Information("Callback: wrong parameters");
                 return Content("An error occured, wrong parameters were sent. Try closing the browser window and try again.");
+            }
+
+            if (string.IsNullOrEmpty(state) || state != Request.Cookies[StateCookieName])
+            {
+                _logger.Information("Callback: state does not match the sign-in started in this browser");
+                return Content("An error occured, the sign-in was not started from this browser. Try closing the browser window and try again.");
             }
 
             var version = VersionResolver.Resolve();
@@ -245,6 +254,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
                 ContentReference output = Task.Run(() =>
                    _cymevexclient.FetchItemReference(image, exporturl, downloadOriginal, hostcontent)
                 ).GetAwaiter().GetResult();
+
+                if (output == null)
+                    throw new Exception("Could not fetch content reference, please see logging for further information");
 
                 _logger.Information($"FetchCF: return id: {output.ID}, hostcontent: {hostcontent}");
 

@@ -4,7 +4,8 @@
  * asset folder. Execute runs one pass per configured settings set, then one pass with the default
  * settings if nothing was checked; each pass first validates its settings and throws if they are
  * incomplete. The counters and message are instance fields, so every pass adds to the same totals
- * that form the returned summary. Stop only sets a flag that the item loop checks, and the Force
+ * that form the returned summary; each media item is synchronized once per run, by the first pass
+ * that reaches it. Stop only sets a flag that the item loop checks, and the Force
  * subclass differs only by passing ForceUpdate as true.
  */
 using EPiServer.Core;
@@ -35,6 +36,11 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
         /// the middle of one.
         /// </summary>
         private bool _stopSignaled;
+        /// <summary>
+        /// Media already handed to the synchronizer in this run; SynchronizeFile picks each item's
+        /// settings from its own site, so a later settings set's pass skips them.
+        /// </summary>
+        private readonly HashSet<ContentReference> _synchronizedMedia = new HashSet<ContentReference>();
         private static readonly ILogger Logger = LogManager.GetLogger();
 
         /// <summary>
@@ -148,6 +154,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
 
                 // A media item that is not MediaData reaches the synchronizer as null.
                 MediaData data = media as MediaData;
+                if (data != null && !_synchronizedMedia.Add(data.ContentLink))
+                    continue;
 
                 try
                 {
@@ -327,8 +335,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
             }
 
             var cymeVexMediaType = typeof(ICymeVexMedia);
+            // An assembly with a dependency that cannot be loaded still offers the types that did load.
             var contentTypeCount = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(s => s.GetTypes())
+                .SelectMany(s => { try { return s.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
                 .FirstOrDefault(x => cymeVexMediaType.IsAssignableFrom(x) &
                                      !x.IsInterface && !x.Name.EndsWith("Proxy"));
             if (contentTypeCount == null)

@@ -42,7 +42,7 @@ public static class TenantApp
             {
                 "authorization_code" => !user ? Error(401, "invalid_client") : s.UseCode(f["code"]) ? s.Issue() : Error(400, "invalid_grant"),
                 "refresh_token" => !user ? Error(401, "invalid_client") : s.UseRefresh(f["refresh_token"]) ? s.Issue() : Error(400, "invalid_grant"),
-                "client_credentials" => s.IsServer(id, secret) ? s.Issue() : Error(401, "invalid_client"),
+                "client_credentials" => s.IsServer(id, secret) ? s.Issue(withRefreshToken: false) : Error(401, "invalid_client"),
                 _ => Error(400, "unsupported_grant_type"),
             };
         });
@@ -180,11 +180,14 @@ sealed class TenantStore(IConfiguration config, IWebHostEnvironment env)
         return code;
     }
 
-    public IResult Issue()
+    // A client-credentials grant gets no refresh token, as OAuth 2.0 has it.
+    public IResult Issue(bool withRefreshToken = true)
     {
         var lifetime = c.GetValue("TokenLifetimeSeconds", 3600);
-        string access = NewId(), refresh = NewId();
+        var access = NewId();
         accessTokens[access] = DateTime.UtcNow.AddSeconds(lifetime);
+        if (!withRefreshToken) return Results.Json(new { access_token = access, expires_in = lifetime, token_type = "bearer" });
+        var refresh = NewId();
         refreshTokens[refresh] = true;
         return Results.Json(new { access_token = access, refresh_token = refresh, expires_in = lifetime, token_type = "bearer" });
     }

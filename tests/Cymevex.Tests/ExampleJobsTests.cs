@@ -3,6 +3,8 @@
  * Refresh, FetchCF and Fetch, the scheduled jobs, the shell module and the TinyMCE wiring.
  */
 using System.Net;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using Cymevex.Norravan.Plugins.Optimizely;
 using Cymevex.Norravan.Plugins.Optimizely.Controllers;
@@ -11,11 +13,21 @@ using Cymevex.Norravan.Plugins.Optimizely.Interfaces;
 using EPiServer;
 using EPiServer.Core;
 using EPiServer.Data.Dynamic;
+using EPiServer.DataAbstraction;
+using EPiServer.Framework.DataAnnotations;
+using EPiServer.Integration;
+using EPiServer.Security;
 using EPiServer.Web;
 using Example.Models;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs;
 
 namespace Cymevex.Tests;
+
+/// <summary>A host's media type that does not implement ICymeVexMedia.</summary>
+[MediaDescriptor(ExtensionString = "tif")]
+public class PlainFile : MediaData { }
 
 [Collection("sites")]
 public class ExampleJobsTests(Sites sites)
@@ -56,6 +68,12 @@ public class ExampleJobsTests(Sites sites)
         var store = sites.Services.GetRequiredService<DynamicDataStoreFactory>().CreateStore("CymevexUserData", null);
         var row = store.Items<IDynamicData>().Single(d => (string)d.GetType().GetProperty("UserId").GetValue(d) == new CryptographyService().Encrypt("callback-user"));
         Assert.Contains(SiteDefinition.Current.Id + "=", (string)row.GetType().GetProperty("Data").GetValue(row));
+
+        // A callback with a code from a sign-in another browser started stores nothing.
+        var foreignCallback = await Sites.CallbackUrl(client);
+        using var victim = await sites.SignedIn("victim-user");
+        Assert.Equal(HttpStatusCode.OK, (await victim.GetAsync(foreignCallback)).StatusCode);
+        Assert.Equal("login", await victim.GetStringAsync("/Authentication/Refresh"));
     }
 
     [Fact]
@@ -102,6 +120,50 @@ public class ExampleJobsTests(Sites sites)
         Assert.Contains("|DownloadAPI|", media.CymeVexUrl);
         using var blob = new StreamReader(media.BinaryData.OpenRead());
         Assert.Equal(File.ReadAllText(Path.Combine(sites.AssetsFolder, name)), blob.ReadToEnd());
+    }
+
+    [Fact]
+    public async Task Media_types_without_the_library_interface_are_imported_and_refreshed()
+    {
+        using var client = await LoggedIn();
+        var config = sites.Services.GetRequiredService<IConfiguration>();
+        var allowed = config["CymeVex:AllowedTypes"];
+        var name = Guid.NewGuid().ToString("N")[..8] + ".tif";
+        File.Copy(Path.Combine(sites.AssetsFolder, "forest.jpg"), Path.Combine(sites.AssetsFolder, name));
+        config["CymeVex:AllowedTypes"] = allowed + ",.tif";
+        try
+        {
+            var id = await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}");
+            var media = Content.Get<PlainFile>(new ContentReference(id));
+            Assert.True(media.BinaryData.Length > 0);
+
+            var assets = sites.Services.GetRequiredService<IAssetSynchronizer>();
+            Assert.True(await assets.SynchronizeFile(media, $"{sites.TenantUrl}{Sites.Href(name)}|/fotoweb/previews/{name}?size=200", false, null));
+            Assert.NotSame(media.BinaryData, Content.Get<PlainFile>(media.ContentLink).BinaryData);
+        }
+        finally { config["CymeVex:AllowedTypes"] = allowed; }
+    }
+
+    class WithoutServerApiSettings : CymeVexSettings
+    {
+        public override bool UseOauth => false;
+    }
+
+    [Fact]
+    public async Task Without_the_server_api_a_pick_takes_the_original_rendition_from_its_default_path()
+    {
+        // Only the synchronizer goes without the server API: the tenant stand-in wants a token for
+        // the rendition and the download, which the site's client still sends.
+        var s = sites.Services;
+        var synchronizer = new CymeVexSynchronizer(s.GetRequiredService<ICymeVexHttpClient>(), s.GetRequiredService<IAssetSynchronizer>(), new WithoutServerApiSettings(),
+            s.GetRequiredService<IdentityMappingService>(), s.GetRequiredService<CymeVexEvents>(), Content, s.GetRequiredService<IConfiguration>());
+        var name = sites.NewAsset("badge.svg");
+        var media = Content.Get<GenericFile>(await synchronizer.FetchItemReference(Sites.Href(name), null, false, null));
+        using var blob = new StreamReader(media.BinaryData.OpenRead());
+        Assert.Equal(File.ReadAllText(Path.Combine(sites.AssetsFolder, name)), blob.ReadToEnd());
+
+        // Without a token the tenant stand-in won't serve its refresh, so it leaves the site's tree.
+        Content.Move(media.ContentLink, Content.Save(Content.GetDefault<ContentFolder>(ContentReference.EmptyReference)), AccessLevel.NoAccess, AccessLevel.NoAccess);
     }
 
     [Fact]
@@ -170,9 +232,23 @@ public class ExampleJobsTests(Sites sites)
         Assert.Equal(ContentReference.SiteBlockFolder, Content.Get<IContent>(new ContentReference(first)).ParentLink);
     }
 
+    /// <summary>Loads an assembly whose type derives from one in an assembly that is nowhere to be found.</summary>
+    static void LoadAnAssemblyWithAMissingDependency()
+    {
+        var missing = new PersistedAssemblyBuilder(new AssemblyName("Cymevex.Tests.Missing"), typeof(object).Assembly);
+        var baseType = missing.DefineDynamicModule("Missing").DefineType("MissingBase", TypeAttributes.Public);
+        baseType.CreateType();
+        var broken = new PersistedAssemblyBuilder(new AssemblyName("Cymevex.Tests.Broken"), typeof(object).Assembly);
+        broken.DefineDynamicModule("Broken").DefineType("Derived", TypeAttributes.Public, baseType).CreateType();
+        using var image = new MemoryStream();
+        broken.Save(image);
+        Assembly.Load(image.ToArray());
+    }
+
     [Fact]
     public async Task The_scheduled_jobs_refresh_changed_assets_and_the_force_job_all()
     {
+        LoadAnAssemblyWithAMissingDependency();
         using var client = await LoggedIn();
         var name = sites.NewAsset("harbour.jpg");
         var link = new ContentReference(await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}"));
@@ -193,6 +269,24 @@ public class ExampleJobsTests(Sites sites)
         Assert.Contains(", updated 0 of these", await Run("CymeVexUpdateScheduledJob"));
         Assert.Contains($", updated {imported} of these with 0 failed", await Run("CymeVexUpdateScheduledJobForce"));
         Assert.NotSame(after.BinaryData, Content.Get<ImageFile>(link).BinaryData);
+    }
+
+    class SettingsSet : ICymeVexConfig
+    {
+        public ICymeVexSettings Settings { get; } = new CymeVexSettings();
+        public Guid SiteId { get; } = Guid.NewGuid();
+    }
+
+    [Fact]
+    public async Task A_job_with_two_settings_sets_synchronizes_each_media_once()
+    {
+        using var client = await LoggedIn();
+        await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(sites.NewAsset("logo.png"))}");
+        var imported = AllContent.OfType<ICymeVexMedia>().Count();
+        var s = sites.Services;
+        var settings = new CymeVexSettingsManager { CymeVexConfigs = new ICymeVexConfig[] { new SettingsSet(), new SettingsSet() }.ToLookup(c => c.SiteId) };
+        var job = new CymeVexUpdateScheduledJob(Content, s.GetRequiredService<IContentTypeRepository>(), settings, s.GetRequiredService<ICymeVexSynchronizer>(), s.GetRequiredService<ContentAssetHelper>());
+        Assert.Equal($"Job Complete. Found a total of {imported} assets from CymeVex, updated 0 of these with 0 failed assets. ", job.Execute());
     }
 
     [Fact]

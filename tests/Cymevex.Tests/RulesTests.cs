@@ -5,6 +5,7 @@
 using System.Json;
 using Cymevex.Norravan.Plugins.Optimizely;
 using Cymevex.Norravan.Plugins.Optimizely.Interfaces;
+using Example.Models;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Cymevex.Tests;
@@ -84,5 +85,17 @@ public class SettingsRulesTests(Sites sites)
             settings.DisableAssetPane, settings.DisableEpiserverDefaultMediaSelector));
         Assert.Empty(settings.ArchiveUrlsToSynchronize);
         Assert.Equal(["5", "25", "80", "116", "120"], settings.MetadataConfiguration.AllKeys);
+    }
+
+    [Fact]
+    public void Metadata_leaves_media_without_its_section_and_stores_numbers_as_text()
+    {
+        var synchronizer = sites.Services.GetRequiredService<IMetadataSynchronizer>();
+        var image = new ImageFile { Copyright = "kept" };
+        synchronizer.SynchronizeMetadata(image, new CymeVexItemMetadata { MetadataAsJson = (JsonObject)JsonValue.Parse("{\"id\": \"x1\"}") });
+        Assert.Equal("kept", image.Copyright);
+
+        synchronizer.SynchronizeMetadata(image, new CymeVexItemMetadata { MetadataAsJson = (JsonObject)JsonValue.Parse("{\"metadata\": {\"116\": {\"value\": 2026}, \"120\": {\"value\": \"A text\"}}}") });
+        Assert.Equal(("2026", "A text"), (image.Copyright, image.Description));
     }
 }

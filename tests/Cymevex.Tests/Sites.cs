@@ -62,12 +62,15 @@ public sealed class Sites : IAsyncLifetime
         return client;
     }
 
-    /// <summary>Login, the tenant's authorize redirect, and the Callback; returns the Callback's answer.</summary>
-    public async Task<HttpResponseMessage> LogIn(HttpClient client)
+    /// <summary>Login and the tenant's authorize redirect; returns the Callback URL it sends the user to.</summary>
+    public static async Task<string> CallbackUrl(HttpClient client)
     {
         var login = await client.GetAsync("/Authentication/Login");
         using var tenant = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var authorize = await tenant.GetAsync(login.Headers.Location);
-        return await client.GetAsync(authorize.Headers.Location.PathAndQuery);
+        return authorize.Headers.Location.PathAndQuery;
     }
+
+    /// <summary>Login, the tenant's authorize redirect, and the Callback; returns the Callback's answer.</summary>
+    public async Task<HttpResponseMessage> LogIn(HttpClient client) => await client.GetAsync(await CallbackUrl(client));
 }

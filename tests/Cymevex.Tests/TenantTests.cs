@@ -85,7 +85,8 @@ public class TenantTests(Sites sites)
     {
         var provider = new AuthorizationProvider(new WrongSecretSettings(), sites.Services.GetRequiredService<IContentLoader>(), new HttpContextAccessor());
         Assert.Null(provider.FetchAccessToken());
-        Assert.NotNull(sites.Services.GetRequiredService<IAuthorizationProvider>().FetchAccessToken().AccessToken);
+        var token = sites.Services.GetRequiredService<IAuthorizationProvider>().FetchAccessToken();
+        Assert.Equal((64, null), (token.AccessToken.Length, token.RefreshToken));
     }
 
     [Fact]
@@ -93,5 +94,12 @@ public class TenantTests(Sites sites)
     {
         var settings = new CymeVexSettings { ServerAccessToken = "not-a-token", ServerAccessTokenExpireTime = DateTime.Now.AddHours(1) };
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Client(settings).GetItem(Sites.Href("forest.jpg"), null));
+    }
+
+    [Fact]
+    public async Task Another_failure_status_of_an_item_is_thrown_unparsed()
+    {
+        var error = await Assert.ThrowsAsync<Exception>(() => Client().GetItem("/fotoweb/oauth2/token", null));
+        Assert.Contains("Status code is: MethodNotAllowed", error.Message);
     }
 }
