@@ -3,8 +3,6 @@
  * Refresh, FetchCF and Fetch, the scheduled jobs, the shell module and the TinyMCE wiring.
  */
 using System.Net;
-using System.Reflection;
-using System.Reflection.Emit;
 using System.Text.Json;
 using Cymevex.Norravan.Plugins.Optimizely;
 using Cymevex.Norravan.Plugins.Optimizely.Controllers;
@@ -232,23 +230,9 @@ public class ExampleJobsTests(Sites sites)
         Assert.Equal(ContentReference.SiteBlockFolder, Content.Get<IContent>(new ContentReference(first)).ParentLink);
     }
 
-    /// <summary>Loads an assembly whose type derives from one in an assembly that is nowhere to be found.</summary>
-    static void LoadAnAssemblyWithAMissingDependency()
-    {
-        var missing = new PersistedAssemblyBuilder(new AssemblyName("Cymevex.Tests.Missing"), typeof(object).Assembly);
-        var baseType = missing.DefineDynamicModule("Missing").DefineType("MissingBase", TypeAttributes.Public);
-        baseType.CreateType();
-        var broken = new PersistedAssemblyBuilder(new AssemblyName("Cymevex.Tests.Broken"), typeof(object).Assembly);
-        broken.DefineDynamicModule("Broken").DefineType("Derived", TypeAttributes.Public, baseType).CreateType();
-        using var image = new MemoryStream();
-        broken.Save(image);
-        Assembly.Load(image.ToArray());
-    }
-
     [Fact]
     public async Task The_scheduled_jobs_refresh_changed_assets_and_the_force_job_all()
     {
-        LoadAnAssemblyWithAMissingDependency();
         using var client = await LoggedIn();
         var name = sites.NewAsset("harbour.jpg");
         var link = new ContentReference(await client.GetStringAsync($"/Authentication/FetchCF?image={Sites.Href(name)}"));

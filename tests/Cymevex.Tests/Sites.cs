@@ -3,6 +3,8 @@
  * with the tenant serving a copy of its sample folder that tests may change.
  */
 using System.Net;
+using System.Reflection;
+using System.Reflection.Emit;
 using Microsoft.AspNetCore.Builder;
 
 namespace Cymevex.Tests;
@@ -20,6 +22,22 @@ public sealed class Sites : IAsyncLifetime
     public string AssetsFolder { get; } = Directory.CreateTempSubdirectory("cymevex-assets").FullName;
 
     public IServiceProvider Services => Example.Services;
+
+    // Before the example site's assembly, as a host may load an assembly whose dependency is missing.
+    public Sites() => LoadAnAssemblyWithAMissingDependency();
+
+    /// <summary>Loads an assembly whose type derives from one in an assembly that is nowhere to be found.</summary>
+    static void LoadAnAssemblyWithAMissingDependency()
+    {
+        var missing = new PersistedAssemblyBuilder(new AssemblyName("Cymevex.Tests.Missing"), typeof(object).Assembly);
+        var baseType = missing.DefineDynamicModule("Missing").DefineType("MissingBase", TypeAttributes.Public);
+        baseType.CreateType();
+        var broken = new PersistedAssemblyBuilder(new AssemblyName("Cymevex.Tests.Broken"), typeof(object).Assembly);
+        broken.DefineDynamicModule("Broken").DefineType("Derived", TypeAttributes.Public, baseType).CreateType();
+        using var image = new MemoryStream();
+        broken.Save(image);
+        Assembly.Load(image.ToArray());
+    }
 
     public async Task InitializeAsync()
     {
