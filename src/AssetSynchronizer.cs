@@ -37,16 +37,16 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         private readonly IdentityMappingService _identityMappingService;
         private readonly ICymeVexSettingsManager _cymevexSettingsManager;
         /// <summary>
-        /// Two library clients are held: _cymeVexHttpClient supplies download-API streams and
-        /// _cymevexHttpClient fetches item metadata.
+        /// Two library clients are held: _downloadHttpClient supplies download-API streams and
+        /// _itemHttpClient fetches item metadata.
         /// </summary>
-        private readonly ICymeVexHttpClient _cymeVexHttpClient;
+        private readonly ICymeVexHttpClient _downloadHttpClient;
         private readonly ICymeVexSettings _cymevexSettings;
         private readonly IMetadataSynchronizer _metadataSynchronizer;
         private readonly IContentTypeRepository _contentTypeRepository;
         private readonly IFolderResolver _folderResolver;
         private readonly IUrlSegmentCreator _urlSegmentCreator;
-        private readonly ICymeVexHttpClient _cymevexHttpClient;
+        private readonly ICymeVexHttpClient _itemHttpClient;
         private readonly ContentMediaResolver _contentMediaResolver;
         private readonly UIOptions _uIOptions;
         private readonly HttpClient _httpClient;
@@ -56,12 +56,12 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             IdentityMappingService identityMappingService,
             ICymeVexSettings cymevexSettings,
             ICymeVexSettingsManager cymevexSettingsManager,
-            ICymeVexHttpClient cymeVexHttpClient,
+            ICymeVexHttpClient downloadHttpClient,
             IMetadataSynchronizer metadataSynchronizer,
             IContentTypeRepository contentTypeRepository,
             IFolderResolver folderResolver,
             IUrlSegmentCreator urlSegmentCreator,
-            ICymeVexHttpClient cymevexHttpClient,
+            ICymeVexHttpClient itemHttpClient,
             ContentMediaResolver contentMediaResolver,
             UIOptions uIOptions)
         {
@@ -69,7 +69,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             _blobFactory = blobFactory;
             _identityMappingService = identityMappingService;
             _cymevexSettingsManager = cymevexSettingsManager;
-            _cymeVexHttpClient = cymeVexHttpClient;
+            _downloadHttpClient = downloadHttpClient;
             // Settings are resolved once here. They supply the tenant URL for GetAbsoluteUrl and
             // serve as the default settings in SynchronizeFile.
             _cymevexSettings = ICymeVexSettingsExtension.GetCurrentInstance(cymevexSettings);
@@ -77,7 +77,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             _contentTypeRepository = contentTypeRepository;
             _folderResolver = folderResolver;
             _urlSegmentCreator = urlSegmentCreator;
-            _cymevexHttpClient = cymevexHttpClient;
+            _itemHttpClient = itemHttpClient;
             _contentMediaResolver = contentMediaResolver;
             _uIOptions = uIOptions;
             // This private client serves the direct downloads in GetImageStreamAsync and is
@@ -107,15 +107,15 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         public async Task<ContentReference> SynchronizeAsset(AssetInformation assetInformation, CymeVexItemMetadata dataItem, bool forceUpdate, string contentid)
         {
             MediaData imageContent;
-            Uri tempUri;
+            Uri identityUri;
             MappedIdentity identity = null;
 
             var identityKey = GetIdentityKey(dataItem);
 
             // Assets that were imported before are looked up through their identity mapping
-            if (Uri.TryCreate(identityKey, UriKind.Absolute, out tempUri))
+            if (Uri.TryCreate(identityKey, UriKind.Absolute, out identityUri))
             {
-                identity = _identityMappingService.Get(tempUri, false);
+                identity = _identityMappingService.Get(identityUri, false);
             }
 
             if (identity != null)
@@ -146,10 +146,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
             // Media types that do not implement ICymeVexMedia are imported without the library id
             // and URL.
-            if (imageContent is ICymeVexMedia photoWareMedia)
+            if (imageContent is ICymeVexMedia cymeVexMedia)
             {
-                photoWareMedia.CymeVexId = dataItem.ItemId;
-                photoWareMedia.CymeVexUrl = string.Join("|", dataItem.Url, dataItem.PreviewUrl,
+                cymeVexMedia.CymeVexId = dataItem.ItemId;
+                cymeVexMedia.CymeVexUrl = string.Join("|", dataItem.Url, dataItem.PreviewUrl,
                     dataItem.IsCustomExport ? "ExportWidget" : dataItem.IsDownloadAPI ? "DownloadAPI" : "", SiteDefinition.Current.Id);
             }
 
@@ -172,15 +172,15 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             }
 
             _metadataSynchronizer.SynchronizeMetadata(imageContent, dataItem);
-            ICymeVexMedia photoWareMediaTwo = imageContent as ICymeVexMedia;
+            ICymeVexMedia importedMedia = imageContent as ICymeVexMedia;
             // The stored modified date is what ModifiedSinceLastImport compares against on later
             // refreshes; media types without ICymeVexMedia have none to store.
-            if (photoWareMediaTwo != null)
-                photoWareMediaTwo.CymeVexModifiedDate = dataItem.Modified;
+            if (importedMedia != null)
+                importedMedia.CymeVexModifiedDate = dataItem.Modified;
             // AccessLevel.NoAccess saves without checking the current user's access rights.
-            _contentRepository.Save(imageContent as MediaData, GetSaveAction(), AccessLevel.NoAccess);
-            if (tempUri != null)
-                _identityMappingService.MapContent(tempUri, imageContent);
+            _contentRepository.Save(imageContent, GetSaveAction(), AccessLevel.NoAccess);
+            if (identityUri != null)
+                _identityMappingService.MapContent(identityUri, imageContent);
 
             return imageContent.ContentLink;
         }
@@ -202,7 +202,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         private async Task<bool> SynchronizeBlobDownloadAPI(string url, MediaData imageContent)
         {
             var absoluteUrl = GetAbsoluteUrl(url);
-            using (var stream = await _cymeVexHttpClient.GetDownloadStream(absoluteUrl))
+            using (var stream = await _downloadHttpClient.GetDownloadStream(absoluteUrl))
             {
                 if (stream == null)
                     return true;
@@ -290,7 +290,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             
             // Only this metadata call uses the site settings. GetAbsoluteUrl still resolves
             // relative preview URLs against the default tenant URL.
-            var itemMetadata = await _cymevexHttpClient.GetItem(splitUrl[0], file.ContentLink, cymevexSettings);
+            var itemMetadata = await _itemHttpClient.GetItem(splitUrl[0], file.ContentLink, cymevexSettings);
             // The preview URL from the key replaces whatever the item lookup returned.
             itemMetadata.PreviewUrl = splitUrl[1];
             
@@ -335,11 +335,11 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
             // This step will prefill the new image with metadata from CymeVex. You probably want to use your own implementation to prefill the image with other metadata you might have.
             _metadataSynchronizer.SynchronizeMetadata(imageContent, itemMetadata);
-            ICymeVexMedia photoWareMedia = imageContent as ICymeVexMedia;
-            if (photoWareMedia != null)
-                photoWareMedia.CymeVexModifiedDate = itemMetadata.Modified;
+            ICymeVexMedia cymeVexMedia = imageContent as ICymeVexMedia;
+            if (cymeVexMedia != null)
+                cymeVexMedia.CymeVexModifiedDate = itemMetadata.Modified;
             // Save and optionally publish depending on editor settings
-            _contentRepository.Save(imageContent as MediaData, GetSaveAction(), AccessLevel.NoAccess);
+            _contentRepository.Save(imageContent, GetSaveAction(), AccessLevel.NoAccess);
             // True only when the asset was downloaded and saved. False covers a bad key, an
             // unchanged asset and a failed download alike.
             return true;
@@ -358,9 +358,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         /// </summary>
         private bool ModifiedSinceLastImport(string imageName, DateTime modifiedDate, MediaData imageContent)
         {
-            if (imageContent is ICymeVexMedia photoWareImage)
+            if (imageContent is ICymeVexMedia cymeVexMedia)
             {
-                if (photoWareImage.CymeVexModifiedDate >= modifiedDate)
+                if (cymeVexMedia.CymeVexModifiedDate >= modifiedDate)
                 {
                     Logger.Debug("CymeVex integration: Skipped synchronizing asset with name: " + imageName + " since it has not been modified.");
                     return false;
