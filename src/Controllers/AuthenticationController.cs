@@ -22,8 +22,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
 {
     public class AuthenticationController : Controller
     {
-        private readonly IAuthorizationProvider _authenticationProvider;
-        private readonly ICymeVexSynchronizer _cymevexclient;
+        private readonly IAuthorizationProvider _authorizationProvider;
+        private readonly ICymeVexSynchronizer _cymevexSynchronizer;
         private readonly ICymeVexTinyMceTemplateResolver _cymevexTinyMceTemplateResolver;
         private readonly ICymeVexSettings _cymevexSettings;
         private readonly IContentLoader _contentLoader;
@@ -35,10 +35,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
         private const string StateCookieName = "cymevex-oauth-state";
 
 
-        public AuthenticationController(IAuthorizationProvider authenticationProvider, ICymeVexSynchronizer cymevexclient, ICymeVexTinyMceTemplateResolver cymevexTinyMceTemplateResolver, ICymeVexSettings cymevexSettings, IContentLoader contentLoader, IConfiguration configuration, ICymevexUserDataService cymevexUserDataService, IHttpContextAccessor httpContextAccessor)
+        public AuthenticationController(IAuthorizationProvider authorizationProvider, ICymeVexSynchronizer cymevexSynchronizer, ICymeVexTinyMceTemplateResolver cymevexTinyMceTemplateResolver, ICymeVexSettings cymevexSettings, IContentLoader contentLoader, IConfiguration configuration, ICymevexUserDataService cymevexUserDataService, IHttpContextAccessor httpContextAccessor)
         {
-            _authenticationProvider = authenticationProvider;
-            _cymevexclient = cymevexclient;
+            _authorizationProvider = authorizationProvider;
+            _cymevexSynchronizer = cymevexSynchronizer;
             _cymevexTinyMceTemplateResolver = cymevexTinyMceTemplateResolver;
             _cymevexSettings = cymevexSettings.GetCurrentInstance();
             _contentLoader = contentLoader;
@@ -57,7 +57,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
         {
             _logger.Information("Login: init");
 
-            var url = _authenticationProvider.AuthorizeAgainstOauth();
+            var url = _authorizationProvider.AuthorizeAgainstOauth();
             // The state sent to the tenant is kept in this browser, so Callback takes only the answer to this sign-in.
             Response.Cookies.Append(StateCookieName, HttpUtility.ParseQueryString(new Uri(url).Query)["state"], new CookieOptions { HttpOnly = true, SameSite = SameSiteMode.Lax });
 
@@ -94,7 +94,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
             var version = VersionResolver.Resolve();
             var dialogUrl = Paths.ToResource("Cymevex.Norravan.Plugins.Optimizely", "") + version + "/ClientResources/plugin/loggedIn.html?" + DateTime.Now.Ticks;
 
-            var response = _authenticationProvider.FetchAccessToken(code);
+            var response = _authorizationProvider.FetchAccessToken(code);
 
             if (response == null || response.AccessToken == null)
             {
@@ -103,9 +103,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
 
             CreateCookies(response);
 
-            var fwDataUrl = BuildCymeVexDataString(response.RefreshToken);
+            var cymeVexDataString = BuildCymeVexDataString(response.RefreshToken);
 
-            if (!_cymevexUserDataService.TrySetProfileValue(User.Identity.Name, fwDataUrl))
+            if (!_cymevexUserDataService.TrySetProfileValue(User.Identity.Name, cymeVexDataString))
             {
                 _logger.Log(Level.Critical, "Callback: Refresh token could not be set on profile Login");
             }
@@ -128,14 +128,14 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
                 {
                     _logger.Information("Refreshing token: found refreshtoken on profile");
 
-                    var accessToken = _authenticationProvider.RefreshToken(refreshToken);
+                    var accessToken = _authorizationProvider.RefreshToken(refreshToken);
                     if (accessToken != null)
                     {
                         CreateCookies(accessToken);
 
-                        var fwDataUrl = BuildCymeVexDataString(accessToken.RefreshToken);
+                        var cymeVexDataString = BuildCymeVexDataString(accessToken.RefreshToken);
 
-                        if (!_cymevexUserDataService.TrySetProfileValue(User.Identity.Name, fwDataUrl))
+                        if (!_cymevexUserDataService.TrySetProfileValue(User.Identity.Name, cymeVexDataString))
                         {
                             _logger.Log(Level.Critical, "Refreshing token: Refresh token could not be set on profile Refresh");
                         }
@@ -159,8 +159,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
 
             var guid = SiteDefinition.Current.Id;
 
-            var queryString = q;
-            var arguments = HttpUtility.ParseQueryString(queryString);
+            var arguments = HttpUtility.ParseQueryString(q);
 
             var token = arguments[guid.ToString()];
 
@@ -168,7 +167,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
             {
                 //check if date is in range
                 var time = new DateTime(timeTicks);
-                var validTill = DateTime.Now.AddDays((configuredDays) * -1);
+                var validTill = DateTime.Now.AddDays(configuredDays * -1);
 
                 if (time <= validTill)
                     token = null;
@@ -187,9 +186,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
             //if user exisiting CymeVex data string exists on the profile, continue to work on it, otherwhise create new querystring
             if (_cymevexUserDataService.TryGetProfileValue(User.Identity.Name, out var profileValue) && !string.IsNullOrEmpty(profileValue))
             {
-                string q = profileValue;
-                if (q.Contains("&"))
-                    queryString = HttpUtility.ParseQueryString(q);
+                if (profileValue.Contains("&"))
+                    queryString = HttpUtility.ParseQueryString(profileValue);
             }
 
             queryString["time"] = DateTime.Now.Ticks.ToString();
@@ -211,15 +209,15 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
                 CheckConfiguration(exporturl);
 
                 ContentReference output = Task.Run(() =>
-                   _cymevexclient.FetchItemReference(image, exporturl, downloadOriginal, hostcontent)
+                   _cymevexSynchronizer.FetchItemReference(image, exporturl, downloadOriginal, hostcontent)
                 ).GetAwaiter().GetResult();
 
                 if (output == null)
                     throw new Exception("Could not fetch content reference, please see logging for further information");
 
-                _logger.Information($"FetchCF: return id: {output?.ID}, hostcontent: {hostcontent}");
+                _logger.Information($"FetchCF: return id: {output.ID}, hostcontent: {hostcontent}");
 
-                return Content(output?.ID.ToString() ?? "");
+                return Content(output.ID.ToString());
             }
             catch (Exception e)
             {
@@ -252,7 +250,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
                 CheckConfiguration(exporturl);
 
                 ContentReference output = Task.Run(() =>
-                   _cymevexclient.FetchItemReference(image, exporturl, downloadOriginal, hostcontent)
+                   _cymevexSynchronizer.FetchItemReference(image, exporturl, downloadOriginal, hostcontent)
                 ).GetAwaiter().GetResult();
 
                 if (output == null)
@@ -297,7 +295,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
                 var message = "File extension not valid '" + ext + "', valid types are " + _cymevexSettings.AllowedTypes;
                 _logger.Information(message + " file:" + image);
                 Response.StatusCode = 415;
-                returnMessage = (Content(message));
+                returnMessage = Content(message);
                 return false;
             }
             return true;
@@ -313,9 +311,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely.Controllers
 
         public static string CreateCookieName(string username, Guid siteId)
         {
-            string result = "cymevex-" + (username).ToBase64().Replace("=", "") + "-" + siteId.ToString().Remove(0, 28);
-
-            return result;
+            return "cymevex-" + username.ToBase64().Replace("=", "") + "-" + siteId.ToString().Remove(0, 28);
         }
 
         private void CreateCookie(string name, string token, int expiresIn)
