@@ -71,16 +71,16 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         {
             var getItemsUrl = GetAbsoluteUrl(archivePagingUrl);
             Logger.Debug($"CymeVex Integration: GetItems request started. Url: {getItemsUrl}");
-            var refreshCacheRequest = new HttpRequestMessage { RequestUri = new Uri(getItemsUrl) };
+            var getItemsRequest = new HttpRequestMessage { RequestUri = new Uri(getItemsUrl) };
             if (_cymevexSettings.UseOauth)
             {
                 // The token is reused from the cache or fetched just before the request is sent.
-                refreshCacheRequest.Headers.Add("Authorization", "Bearer " + GetServerAccessToken());
+                getItemsRequest.Headers.Add("Authorization", "Bearer " + GetServerAccessToken());
                 Logger.Debug("CymeVex Integration: GetItems using OAuth authorization header.");
             }
 
-            refreshCacheRequest.Headers.Add("Accept", ListResponseType);
-            var response = await _httpClient.SendAsync(refreshCacheRequest);
+            getItemsRequest.Headers.Add("Accept", ListResponseType);
+            var response = await _httpClient.SendAsync(getItemsRequest);
             Logger.Debug($"CymeVex Integration: GetItems response received. Url: {getItemsUrl}, StatusCode: {response.StatusCode}");
             // Any non-success status is logged and thrown as a plain Exception, so no partial page
             // reaches the caller.
@@ -204,14 +204,14 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
             // metadata.Url must already be absolute, because the Uri constructor throws on a
             // relative string. EXPORT is a custom HTTP method, not a standard one.
-            var refreshCacheRequest = new HttpRequestMessage { RequestUri = new Uri(metadata.Url), Method = new HttpMethod("EXPORT") };
+            var exportRequest = new HttpRequestMessage { RequestUri = new Uri(metadata.Url), Method = new HttpMethod("EXPORT") };
             if (_cymevexSettings.UseOauth)
             {
-                refreshCacheRequest.Headers.Add("Authorization", "Bearer " + GetServerAccessToken());
+                exportRequest.Headers.Add("Authorization", "Bearer " + GetServerAccessToken());
                 Logger.Debug("CymeVex Integration: GetExport using OAuth authorization header.");
             }
 
-            refreshCacheRequest.Headers.Add("Accept", ExportResponseType);
+            exportRequest.Headers.Add("Accept", ExportResponseType);
 
             // Width must hold an integer string, otherwise int.Parse throws. For example, width
             // 4000 with preferred width 1920 sends 1920, while width 800 sends 800.
@@ -226,10 +226,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             // The body carries the capped width, a height of 0, the site URL as publication and
             // the configured preset URL.
             var json = "{ \"width\": " + cappedWidth + ", \"height\": 0, \"publication\": \"" + _siteDefinition.SiteUrl + "\", \"preset\": \"" + _cymevexSettings.PresetUrl + "\"}";
-            refreshCacheRequest.Content = new StringContent(json, Encoding.UTF8, "application/vnd.cymevex.export-request+json");
+            exportRequest.Content = new StringContent(json, Encoding.UTF8, "application/vnd.cymevex.export-request+json");
 
             // Kör anropet synkront
-            var response = _httpClient.SendAsync(refreshCacheRequest).Result;
+            var response = _httpClient.SendAsync(exportRequest).Result;
             Logger.Debug($"CymeVex Integration: GetExport response received. Url: {metadata.Url}, StatusCode: {response.StatusCode}");
 
             // The server's response body is added to the exception message so the reason for
@@ -271,14 +271,14 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             // one.
             if (siteSpecificCymevexSettings == null) siteSpecificCymevexSettings = _cymevexSettings;
 
-            var refreshCacheRequest = new HttpRequestMessage { RequestUri = new Uri(absoluteUrl), Method = HttpMethod.Get};
+            var downloadRequest = new HttpRequestMessage { RequestUri = new Uri(absoluteUrl), Method = HttpMethod.Get};
             if (siteSpecificCymevexSettings.UseOauth)
             {
-                refreshCacheRequest.Headers.Add("Authorization", "Bearer " + GetServerAccessToken());
+                downloadRequest.Headers.Add("Authorization", "Bearer " + GetServerAccessToken());
                 Logger.Debug("CymeVex Integration: GetDownloadStream using OAuth authorization header.");
             }
 
-            var response = await _httpClient.SendAsync(refreshCacheRequest);
+            var response = await _httpClient.SendAsync(downloadRequest);
             Logger.Debug($"CymeVex Integration: GetDownloadStream response received. Url: {absoluteUrl}, StatusCode: {response.StatusCode}, Try: {numberOfTries}");
             // The deleted event gets a null content link because only the URL is known here.
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -301,8 +301,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 // with the incremented count carried forward.
                 Logger.Debug($"CymeVex Integration: GetDownloadStream received Created. Retrying after delay. Url: {absoluteUrl}, Try: {numberOfTries}");
                 System.Threading.Thread.Sleep(200);
-                var result2 = await GetDownloadStream(absoluteUrl, siteSpecificCymevexSettings, numberOfTries);
-                return result2;
+                return await GetDownloadStream(absoluteUrl, siteSpecificCymevexSettings, numberOfTries);
                 
             }
             else if (response.StatusCode == HttpStatusCode.Accepted)
@@ -310,8 +309,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 // 202 is handled the same way as 201.
                 Logger.Debug($"CymeVex Integration: GetDownloadStream received Accepted. Retrying after delay. Url: {absoluteUrl}, Try: {numberOfTries}");
                 System.Threading.Thread.Sleep(200);
-                var result2 = await GetDownloadStream(absoluteUrl, siteSpecificCymevexSettings, numberOfTries);
-                return result2;
+                return await GetDownloadStream(absoluteUrl, siteSpecificCymevexSettings, numberOfTries);
             }
             else if (response.StatusCode == HttpStatusCode.OK)
             {
