@@ -39,7 +39,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
         private readonly IdentityMappingService _identityMappingService;
         private readonly CymeVexEvents _cymeVexEvents;
-        private readonly IContentRepository _contentLoader;
+        private readonly IContentRepository _contentRepository;
         private readonly IConfiguration _configuration;
 
         public CymeVexSynchronizer(
@@ -48,7 +48,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             ICymeVexSettings cymevexSettings,
             IdentityMappingService identityMappingService,
             CymeVexEvents cymeVexEvents,
-            IContentRepository contentLoader, 
+            IContentRepository contentRepository, 
             IConfiguration configuration)
         {
             _assetSynchronizer = assetSynchronizer;
@@ -58,7 +58,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             _cymevexHttpClient = cymevexHttpClient;
             _identityMappingService = identityMappingService;
             _cymeVexEvents = cymeVexEvents;
-            _contentLoader = contentLoader;
+            _contentRepository = contentRepository;
             _configuration = configuration;
         }
 
@@ -248,10 +248,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 customIdentity = new Uri(exportUrl);
 
             // Get MappedIdentity using the CymeVex URL as the ExternalIdentifier
-            MappedIdentity _identity = _identityMappingService.Get(customIdentity);
-            Logger.Debug($"CymeVex sync: FetchItemReference identity lookup. Identity: {customIdentity}, ExistingMapping: {_identity != null}");
+            MappedIdentity identity = _identityMappingService.Get(customIdentity);
+            Logger.Debug($"CymeVex sync: FetchItemReference identity lookup. Identity: {customIdentity}, ExistingMapping: {identity != null}");
 
-            if (_identity == null)
+            if (identity == null)
             {
                 CymeVexItemMetadata itemMetadata;
 
@@ -346,7 +346,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 return newAssetLink;
             }
 
-            var assetLink = _identity.ContentLink;
+            var assetLink = identity.ContentLink;
 
             IContent mapped;
             try
@@ -354,7 +354,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                 // An existing media item is refreshed only with OAuth on; the call blocks on the
                 // async SynchronizeItem through Result.
                 if (_cymevexSettings.UseOauth &&
-                    _contentLoader.TryGet<MediaData>(assetLink, out var media))
+                    _contentRepository.TryGet<MediaData>(assetLink, out var media))
                 {
                     Logger.Debug($"CymeVex sync: FetchItemReference existing mapping found. Synchronizing linked media {assetLink}");
                     // This has already been downloaded. Run sync.
@@ -365,15 +365,15 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
                 // Media is now checked and synched with latest version. Proceed
                 // to fixing the placement if it has moved in CymeVex structure/albums.
-                if (!string.IsNullOrEmpty(contentid) && _contentLoader.TryGet(new ContentReference(contentid), out ContentFolder folder) &&
-                    _contentLoader.TryGet(assetLink, out mapped) &&
+                if (!string.IsNullOrEmpty(contentid) && _contentRepository.TryGet(new ContentReference(contentid), out ContentFolder folder) &&
+                    _contentRepository.TryGet(assetLink, out mapped) &&
                     mapped.ParentLink.ID != folder.ContentLink.ID)
                 {
                     // Reached only when a target folder id is given, that id resolves to a
                     // ContentFolder, and the folder differs from the media's current parent; the
                     // media keeps its link and only its parent changes.
                     Logger.Debug($"CymeVex sync: FetchItemReference moving media {mapped.ContentLink} from {mapped.ParentLink} to {folder.ContentLink}");
-                    _contentLoader.Move(mapped.ContentLink, folder.ContentLink, AccessLevel.NoAccess, AccessLevel.NoAccess);
+                    _contentRepository.Move(mapped.ContentLink, folder.ContentLink, AccessLevel.NoAccess, AccessLevel.NoAccess);
                 }
             }
             catch (Exception ex)
@@ -401,13 +401,13 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 
             // Read configured pattern for original download asset
             // If pattern is not set, default to all files that cannot be process by export widget (ex. SVG)
-            string[] fileExtensionString = (_configuration["CymeVex:FilesNotOpenInExportApi"] ?? DoNotOpenExportWidgetFileTypes)
+            string[] fileExtensions = (_configuration["CymeVex:FilesNotOpenInExportApi"] ?? DoNotOpenExportWidgetFileTypes)
                 .ToLower()
                 .Split(',')
                 .Select(ext => ext.Trim() + ".info")
                 .ToArray();
 
-            foreach (var fileExtension in fileExtensionString)
+            foreach (var fileExtension in fileExtensions)
             {
                 if (fileName.ToLower().EndsWith(fileExtension ?? ""))
                 {
