@@ -76,14 +76,14 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
         /// </summary>
         protected string _message = "";
 
-        public CymeVexUpdateScheduledJob(IContentLoader contentLoader, IContentTypeRepository contentTypeRepository, ICymeVexSettingsManager cymevexSettingsManager, ICymeVexSynchronizer cymevexSynchronizeManager, ContentAssetHelper contentAssetHelper)
+        public CymeVexUpdateScheduledJob(IContentLoader contentLoader, IContentTypeRepository contentTypeRepository, ICymeVexSettingsManager cymevexSettingsManager, ICymeVexSynchronizer cymevexSynchronizer, ContentAssetHelper contentAssetHelper)
         {
             // Lets the scheduler offer stopping, which calls Stop below.
             IsStoppable = true;
             _contentLoader = contentLoader;
             _contentTypeRepository = contentTypeRepository;
             _cymevexSettingsManager = cymevexSettingsManager;
-            _cymevexSynchronizer = cymevexSynchronizeManager;
+            _cymevexSynchronizer = cymevexSynchronizer;
             this.contentAssetHelper = contentAssetHelper;
         }
 
@@ -126,11 +126,11 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
         /// The settings argument is used only for validation; synchronization goes through the
         /// injected synchronizer.
         /// </summary>
-        private void RunFromSettings(ICymeVexSettings _cymevexSettings)
+        private void RunFromSettings(ICymeVexSettings cymevexSettings)
         {
             // An incomplete settings set throws ArgumentException out of Execute, so later
             // settings sets and the fallback pass do not run.
-            ValidateJobSettings(_cymevexSettings);
+            ValidateJobSettings(cymevexSettings);
 
             var globalBlocks = GetAllMedia();
             var allAssets = GetAllAssetsAcrossSite(ContentReference.RootPage);
@@ -161,13 +161,13 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
                 {
                     // Result blocks until the asynchronous call finishes, and a failure surfaces
                     // as an exception that is caught below.
-                    SynchronizationBatchReturnValue syncJobverview = _cymevexSynchronizer.SynchronizeItem(data, ForceUpdate).Result;
-                    _checkedItemsCount += syncJobverview.CheckedItemCount;
-                    _changedItemsCount += syncJobverview.ChangedItemCount;
-                    _failedItemsCount += syncJobverview.FailedItemCount;
-                    if(!string.IsNullOrEmpty(syncJobverview.Message)) 
+                    SynchronizationBatchReturnValue syncResult = _cymevexSynchronizer.SynchronizeItem(data, ForceUpdate).Result;
+                    _checkedItemsCount += syncResult.CheckedItemCount;
+                    _changedItemsCount += syncResult.ChangedItemCount;
+                    _failedItemsCount += syncResult.FailedItemCount;
+                    if(!string.IsNullOrEmpty(syncResult.Message)) 
                     {
-                       _message+= syncJobverview.Message;
+                       _message+= syncResult.Message;
                        }
                 }
                 catch (Exception exc)
@@ -231,10 +231,10 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
         /// </summary>
         public IEnumerable<ICymeVexMedia> GetAllAssetsAcrossSite(ContentReference startRoot)
         {
-            IEnumerable<ContentReference> pageGroup;
+            IEnumerable<ContentReference> rootDescendants;
             try
             {
-                pageGroup = _contentLoader.GetDescendents(startRoot);
+                rootDescendants = _contentLoader.GetDescendents(startRoot);
             }
             catch (Exception exc)
             {
@@ -243,16 +243,16 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
                 yield break;
             }
 
-            foreach (var firstLevelChild in pageGroup)
+            foreach (var descendant in rootDescendants)
             {
                 IContent pageContent;
-                ContentAssetFolder latestContentAssetsFolder;
+                ContentAssetFolder contentAssetsFolder;
                 IEnumerable<ContentReference> descendants;
 
                 try
                 {
                     // Content that cannot be loaded or is not PageData is skipped without logging.
-                    if (!_contentLoader.TryGet<IContent>(firstLevelChild, out pageContent) ||
+                    if (!_contentLoader.TryGet<IContent>(descendant, out pageContent) ||
                         !(pageContent is PageData))
                     {
                         continue;
@@ -260,30 +260,30 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
                 }
                 catch (Exception exc)
                 {
-                    Logger.Warning($"CymeVex update job: Failed loading page {firstLevelChild}. Continuing with next page.", exc);
+                    Logger.Warning($"CymeVex update job: Failed loading page {descendant}. Continuing with next page.", exc);
                     continue;
                 }
 
                 try
                 {
-                    latestContentAssetsFolder = contentAssetHelper.GetAssetFolder(firstLevelChild);
+                    contentAssetsFolder = contentAssetHelper.GetAssetFolder(descendant);
                 }
                 catch(Exception exc)
                 {
-                    Logger.Warning($"CymeVex update job: Failed resolving asset folder for page {firstLevelChild}. Continuing with next page.", exc);
+                    Logger.Warning($"CymeVex update job: Failed resolving asset folder for page {descendant}. Continuing with next page.", exc);
                     continue;
                 }
 
                 // A page without an asset folder gives null here and contributes nothing.
-                if (latestContentAssetsFolder != null)
+                if (contentAssetsFolder != null)
                 {
                     try
                     {
-                        descendants = _contentLoader.GetDescendents(latestContentAssetsFolder.ContentLink);
+                        descendants = _contentLoader.GetDescendents(contentAssetsFolder.ContentLink);
                     }
                     catch (Exception exc)
                     {
-                        Logger.Warning($"CymeVex update job: Failed to enumerate assets in folder {latestContentAssetsFolder.ContentLink}. Continuing with next page.", exc);
+                        Logger.Warning($"CymeVex update job: Failed to enumerate assets in folder {contentAssetsFolder.ContentLink}. Continuing with next page.", exc);
                         continue;
                     }
 
@@ -315,32 +315,32 @@ namespace Cymevex.Norravan.Plugins.Optimizely.ScheduledJobs
         /// ICymeVexMedia whose name does not end in "Proxy". This type search scans every type of
         /// every loaded assembly on each pass.
         /// </summary>
-        private void ValidateJobSettings(ICymeVexSettings _cymevexSettings)
+        private void ValidateJobSettings(ICymeVexSettings cymevexSettings)
         {
-            if (string.IsNullOrEmpty(_cymevexSettings.ServerClientId) ||
-                string.IsNullOrEmpty(_cymevexSettings.ServerClientSecret))
+            if (string.IsNullOrEmpty(cymevexSettings.ServerClientId) ||
+                string.IsNullOrEmpty(cymevexSettings.ServerClientSecret))
             {
                 throw new ArgumentException(
                     "Seems like you didn't complete the CymeVex configuration. Missing either ServerClientId, ServerClientSecret or both of them. Please check ICymeVexSettings implementation or Web.config Appsettings.");
             }
 
-            if (ContentReference.IsNullOrEmpty(_cymevexSettings.RootFolderId))
+            if (ContentReference.IsNullOrEmpty(cymevexSettings.RootFolderId))
             {
                 throw new ArgumentException("RootFolderId is not set. Please give it a value in AppSettings.");
             }
 
-            if (string.IsNullOrWhiteSpace(_cymevexSettings.CymeVexTenantUrl))
+            if (string.IsNullOrWhiteSpace(cymevexSettings.CymeVexTenantUrl))
             {
                 throw new ArgumentException("TenantUrl is not set. Please give it a value in AppSettings.");
             }
 
             var cymeVexMediaType = typeof(ICymeVexMedia);
             // An assembly with a dependency that cannot be loaded still offers the types that did load.
-            var contentTypeCount = AppDomain.CurrentDomain.GetAssemblies()
+            var mediaContentType = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(s => { try { return s.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
-                .FirstOrDefault(x => cymeVexMediaType.IsAssignableFrom(x) &
+                .FirstOrDefault(x => cymeVexMediaType.IsAssignableFrom(x) &&
                                      !x.IsInterface && !x.Name.EndsWith("Proxy"));
-            if (contentTypeCount == null)
+            if (mediaContentType == null)
             {
                 throw new ArgumentException("A content type which implements the interface " +
                                             typeof(ICymeVexMedia).Name + " could not be found.");
