@@ -66,19 +66,19 @@ namespace Cymevex.Norravan.Plugins.Optimizely
          }
       }
 
-      private static void SyncArrayValue(MediaData image, JsonArray jsonArray1, string key, NameValueCollection metadataConfig)
+      private static void SyncArrayValue(MediaData image, JsonArray jsonArray, string key, NameValueCollection metadataConfig)
       {
          // ToString on a JSON string includes its quotes, so they are trimmed; for example,
          // ["red","blue"] becomes the list red, blue.
-         var jsonArray = jsonArray1.Select(x => x.ToString().Trim('"')).ToList();
-         var currentImageLine = image.Property[metadataConfig[key]];
-         if (currentImageLine == null)
+         var values = jsonArray.Select(x => x.ToString().Trim('"')).ToList();
+         var imageProperty = image.Property[metadataConfig[key]];
+         if (imageProperty == null)
          {
             Logger.Warning("Fotweb integration: Cannot find metadata list property with name " + metadataConfig[key]);
             return;
          }
 
-         currentImageLine.Value = jsonArray;
+         imageProperty.Value = values;
       }
 
       private static void SyncPrimitiveValue(MediaData image, JsonValue metadata, string key, NameValueCollection metadataConfig)
@@ -87,8 +87,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
          var value = metadata[key]?["value"];
          string metadataValue = value?.JsonType == JsonType.String ? (string)value : value?.ToString();
          string propertyName = metadataConfig[key];
-         var currentImageLine = image.Property[metadataConfig[key]];
-         if (currentImageLine == null)
+         var imageProperty = image.Property[metadataConfig[key]];
+         if (imageProperty == null)
          {
             // A missing Name property is skipped without a warning, unlike any other missing
             // property.
@@ -102,7 +102,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             return;
          }
 
-         currentImageLine.Value = metadataValue;
+         imageProperty.Value = metadataValue;
       }
    }
 }
