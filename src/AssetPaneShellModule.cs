@@ -38,10 +38,8 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         {
             // The shell builds this view model with new in CreateViewModel, so its services come
             // from the service locator instead of constructor injection.
-            var configuration = EPiServer.ServiceLocation.ServiceLocator.Current.GetInstance<IConfiguration>();
-
-            var cymevexSettingsManager = EPiServer.ServiceLocation.ServiceLocator.Current.GetInstance<ICymeVexSettings>();
-            var cymevexSettings = ICymeVexSettingsExtension.GetCurrentInstance(cymevexSettingsManager);
+            var defaultSettings = EPiServer.ServiceLocation.ServiceLocator.Current.GetInstance<ICymeVexSettings>();
+            var cymevexSettings = ICymeVexSettingsExtension.GetCurrentInstance(defaultSettings);
             this.pluginversion = VersionResolver.Resolve();
             // The cookie name depends on both the current user's name and the current site's id.
             this.plugincookiename = AuthenticationController.CreateCookieName(
