@@ -31,7 +31,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         /// </summary>
         public IEnumerable<CymeVexItemMetadata> GetItems(ICymeVexSettings settings)
         {
-            return (((MetadataAsJson["data"] as JsonArray).Select(i => CymeVexItemMetadata.ParseFromJson(i as JsonObject, settings.PreferredDownloadWidth, settings.CymeVexTenantUrl))));
+            return (MetadataAsJson["data"] as JsonArray).Select(i => CymeVexItemMetadata.ParseFromJson(i as JsonObject, settings.PreferredDownloadWidth, settings.CymeVexTenantUrl));
         }
 
         public string GetNextPageUrl()
@@ -71,7 +71,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         /// Url is the domain argument followed directly by href. The first attempt throws
         /// KeyNotFoundException on any missing key, including the nested pixelwidth path.
         /// </summary>
-        public static CymeVexItemMetadata ParseFromJson(JsonObject metadataAsJson, int PreferredDownloadWidth, string cymevexdomain)
+        public static CymeVexItemMetadata ParseFromJson(JsonObject metadataAsJson, int preferredDownloadWidth, string cymevexdomain)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                     Created = DateTime.Parse(metadataAsJson["created"]),
                     Modified = DateTime.Parse(metadataAsJson["modified"]),
                     Url = cymevexdomain + metadataAsJson["href"],
-                    PreviewUrl = GetPreviewUrl(metadataAsJson, PreferredDownloadWidth),
+                    PreviewUrl = GetPreviewUrl(metadataAsJson, preferredDownloadWidth),
                     Width = metadataAsJson["attributes"]["imageattributes"]["pixelwidth"].ToString()
                 };
             }
@@ -107,7 +107,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                         Created = metadataAsJson.ContainsKey("created") ? DateTime.Parse(metadataAsJson["created"]) : DateTime.Now,
                         Modified = metadataAsJson.ContainsKey("modified") ? DateTime.Parse(metadataAsJson["modified"]) : DateTime.Now,
                         Url = metadataAsJson.ContainsKey("href") ? cymevexdomain + (string)metadataAsJson["href"] : "Url missing in Cymevex export",
-                        PreviewUrl = GetPreviewUrl(metadataAsJson, PreferredDownloadWidth)
+                        PreviewUrl = GetPreviewUrl(metadataAsJson, preferredDownloadWidth)
                     };
 
                     // Width falls back to the preferred download width at whichever level the path
@@ -124,19 +124,19 @@ namespace Cymevex.Norravan.Plugins.Optimizely
                             else
                             {
                                 logger.Log(Level.Warning, "CymeVex - attributes/imageattributes/pixelwidth key");
-                                fallbackMetadata.Width = PreferredDownloadWidth.ToString();
+                                fallbackMetadata.Width = preferredDownloadWidth.ToString();
                             }
                         }
                         else
                         {
                             logger.Log(Level.Warning, "CymeVex - attributes/imageattributes key ");
-                            fallbackMetadata.Width = PreferredDownloadWidth.ToString();
+                            fallbackMetadata.Width = preferredDownloadWidth.ToString();
                         }
                     }
                     else
                     {
                         logger.Log(Level.Warning, "CymeVex - attributes key missing");
-                        fallbackMetadata.Width = PreferredDownloadWidth.ToString();
+                        fallbackMetadata.Width = preferredDownloadWidth.ToString();
                     }
 
                     return fallbackMetadata;
@@ -154,7 +154,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
         /// <summary>
         /// Without a previews array, returns a fixed message string instead of a URL.
         /// </summary>
-        private static string GetPreviewUrl(JsonObject metadataAsJson, int PreferredDownloadWidth)
+        private static string GetPreviewUrl(JsonObject metadataAsJson, int preferredDownloadWidth)
         {
             var previews = metadataAsJson.ContainsKey("previews") ? metadataAsJson["previews"] as JsonArray : null;
             if (previews == null)
@@ -169,9 +169,9 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             // 2400 and 2000 with a preferred width of 1920 pick 2400. If nothing matches or is
             // larger, the result is null.
             var previewItem = previews?
-                .FirstOrDefault(i => (int)i["size"] == PreferredDownloadWidth);
+                .FirstOrDefault(i => (int)i["size"] == preferredDownloadWidth);
             
-            previewItem ??= previews?.FirstOrDefault(i => (int)i["size"] > PreferredDownloadWidth);
+            previewItem ??= previews?.FirstOrDefault(i => (int)i["size"] > preferredDownloadWidth);
 
             return previewItem?["href"];
 
