@@ -21,37 +21,35 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 		{
 			return string.Empty;
 		}
-		char[] array = null;
-		string text = Convert.ToBase64String(input);
-		if (text == null)
+		string base64 = Convert.ToBase64String(input);
+		if (base64 == null)
 		{
 			return null;
 		}
-		int num;
-		for (num = text.Length; num > 0 && text[num - 1] == '='; num--)
+		int unpaddedLength;
+		for (unpaddedLength = base64.Length; unpaddedLength > 0 && base64[unpaddedLength - 1] == '='; unpaddedLength--)
 		{
 		}
-		array = new char[num + 1];
-		// Appends the padding count as a digit: 48 is the character '0', so two stripped '=' give
-		// '2' and none gives '0'.
-		array[num] = (char)(48 + text.Length - num);
-		for (int i = 0; i < num; i++)
+		char[] token = new char[unpaddedLength + 1];
+		// Appends the padding count as a digit: two stripped '=' give '2' and none gives '0'.
+		token[unpaddedLength] = (char)('0' + base64.Length - unpaddedLength);
+		for (int i = 0; i < unpaddedLength; i++)
 		{
-			char c = text[i];
+			char c = base64[i];
 			switch (c)
 			{
 			case '+':
-				array[i] = '-';
+				token[i] = '-';
 				break;
 			case '/':
-				array[i] = '_';
+				token[i] = '_';
 				break;
 			default:
-				array[i] = c;
+				token[i] = c;
 				break;
 			}
 		}
-		return new string(array);
+		return new string(token);
 	}
 		public static byte[] UrlTokenDecode(string input)
 	{
@@ -66,33 +64,33 @@ namespace Cymevex.Norravan.Plugins.Optimizely
 		}
 		// The last character must be a count digit; any value outside 0 to 10 makes the method
 		// return null instead of throwing.
-		int num = (int)(input[length - 1] - '0');
-		if (num < 0 || num > 10)
+		int padding = input[length - 1] - '0';
+		if (padding < 0 || padding > 10)
 		{
 			return null;
 		}
-		char[] array = new char[length - 1 + num];
+		char[] base64 = new char[length - 1 + padding];
 		for (int i = 0; i < length - 1; i++)
 		{
 			char c = input[i];
 			switch (c)
 			{
 			case '-':
-				array[i] = '+';
+				base64[i] = '+';
 				break;
 			case '_':
-				array[i] = '/';
+				base64[i] = '/';
 				break;
 			default:
-				array[i] = c;
+				base64[i] = c;
 				break;
 			}
 		}
-		for (int j = length - 1; j < array.Length; j++)
+		for (int j = length - 1; j < base64.Length; j++)
 		{
-			array[j] = '=';
+			base64[j] = '=';
 		}
-		return Convert.FromBase64CharArray(array, 0, array.Length);
+		return Convert.FromBase64CharArray(base64, 0, base64.Length);
 	}
 	}
 }
