@@ -71,9 +71,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             // Rows are matched on encrypted values, so a row is found again only if Encrypt
             // returns the same output for the same name.
             userid = _cryptographyService.Encrypt(userid);
-            var result = Store.Items<UserData>().FirstOrDefault(d => d.UserId == userid);
-
-            return result;
+            return Store.Items<UserData>().FirstOrDefault(d => d.UserId == userid);
         }
 
         [EPiServerDataStore(AutomaticallyCreateStore = true, AutomaticallyRemapStore = true)]

@@ -86,8 +86,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely
             newFolder.Name = folderName;
 
             var newFolderReference = _contentRepository.Save(newFolder);
-            ContentFolder folder = _contentRepository.Get<ContentFolder>(newFolderReference);
-            return folder;
+            return _contentRepository.Get<ContentFolder>(newFolderReference);
         }
     }
 }

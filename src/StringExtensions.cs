@@ -24,7 +24,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely {
       /// Converts text to base64.
       /// </summary>
       /// <param name="text">The text to convert to base64</param>
-      /// <param name="encoding">The used {@link Encoding}</param>
+      /// <param name="encoding">The used <see cref="Encoding"/></param>
       /// <returns>The base64 version of this string.</returns>
       public static string ToBase64(this string text, System.Text.Encoding encoding)
       {
@@ -49,7 +49,7 @@ namespace Cymevex.Norravan.Plugins.Optimizely {
       /// Decodes base64 string to text.
       /// </summary>
       /// <param name="text">The output text from decoding</param>
-      /// <param name="encoding">The used {@link Encoding}</param>
+      /// <param name="encoding">The used <see cref="Encoding"/></param>
       /// <returns>True if successful, false if decoding failed.</returns>
       public static bool TryParseBase64(this string text, System.Text.Encoding encoding, out string decodedText)
       {
