@@ -9,7 +9,6 @@ using EPiServer.Framework.Web.Resources;
 using EPiServer.Shell;
 using EPiServer.Shell.Modules;
 
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 using Cymevex.Norravan.Plugins.Optimizely.Controllers;
